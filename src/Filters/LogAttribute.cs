@@ -1,0 +1,88 @@
+using Microsoft.AspNetCore.Http.Extensions;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Filters;
+using Microsoft.Extensions.Logging;
+using Newtonsoft.Json;
+using System;
+using System.Net;
+using System.Reflection;
+using System.Threading.Tasks;
+
+namespace DelineaCredentialCache.Filters
+{
+    public class LogAttribute : Attribute, IAsyncActionFilter
+    {
+        public async Task OnActionExecutionAsync(ActionExecutingContext context, ActionExecutionDelegate next)
+        {
+
+
+            if (Program.IsLogEnabled == false)
+            {
+                await next();
+                return;
+            }
+
+            var actionDescriptor = context.ActionDescriptor;
+
+            var log = new Log();
+
+            log.RequestURI = new Uri(context.HttpContext.Request.GetDisplayUrl());
+            log.Action = (string)actionDescriptor.RouteValues["action"];
+            log.DateTime = System.DateTime.Now;
+            log.Origin = Convert.ToString(context.HttpContext.Connection.RemoteIpAddress) + ":" + Convert.ToString(context.HttpContext.Connection.RemotePort);
+
+            var resultContext = await next(); // We get the response from the next filter/controller.
+
+            try
+            {
+                dynamic response = resultContext.Result as Microsoft.AspNetCore.Mvc.ObjectResult;
+
+                if (response != null)
+                {
+                    log.ResponseStatus = (HttpStatusCode)(response.StatusCode ?? 500);
+
+                     
+                    if (log.ResponseStatus != HttpStatusCode.OK && log.ResponseStatus != HttpStatusCode.Created)
+                    {
+                        log.Message = JsonConvert.SerializeObject(response.Value);
+                    }
+
+                }
+                else
+                {
+                    // Try to reflectively get a property named "StatusCode"
+                    PropertyInfo statusCodeProp = resultContext.GetType().GetProperty("StatusCode");
+                    int statusCode = 200; // default
+                    if (statusCodeProp != null && statusCodeProp.CanRead && statusCodeProp.PropertyType == typeof(int))
+                    {
+                        // Get the value from the result object instance
+                        statusCode = (int)(statusCodeProp.GetValue(resultContext) ?? HttpStatusCode.InternalServerError);
+                    }
+                    else if (resultContext.Exception != null)
+                    {
+                        statusCode = 500;
+                    }
+
+                    log.ResponseStatus = (HttpStatusCode)statusCode;
+                }
+
+                if (log.ResponseStatus != HttpStatusCode.OK && log.ResponseStatus != HttpStatusCode.Created)
+                {
+                    LogManager.Add(log);
+                }
+
+
+            }
+            catch (Exception)
+            {
+            }
+
+
+           
+
+        }
+
+
+
+    }
+}

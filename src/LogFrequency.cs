@@ -1,0 +1,9 @@
+namespace DelineaCredentialCache
+{
+    public enum LogFrequency
+    {
+        Hourly,
+        Daily,
+        Weekly
+    }
+}
