@@ -1,3 +1,4 @@
+using DelineaCredentialCache.SecretServer;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Hosting;
 
@@ -34,6 +35,10 @@ namespace DelineaCredentialCache
 
         private void RefreshCache()
         {
+            foreach (var secret in CachedSecret.InCache(_cache))
+            {
+                _credentialService.RefreshSecret(secret.Id, secret.BaseUrl, secret.UserName, secret.AutoComment).GetAwaiter().GetResult();
+            }
         }
     }
 }

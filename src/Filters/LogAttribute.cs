@@ -51,12 +51,12 @@ namespace DelineaCredentialCache.Filters
                 else
                 {
                     // Try to reflectively get a property named "StatusCode"
-                    PropertyInfo statusCodeProp = resultContext.GetType().GetProperty("StatusCode");
+                    PropertyInfo statusCodeProp = resultContext.Result?.GetType().GetProperty("StatusCode");
                     int statusCode = 200; // default
                     if (statusCodeProp != null && statusCodeProp.CanRead && statusCodeProp.PropertyType == typeof(int))
                     {
                         // Get the value from the result object instance
-                        statusCode = (int)(statusCodeProp.GetValue(resultContext) ?? HttpStatusCode.InternalServerError);
+                        statusCode = (int)(statusCodeProp.GetValue(resultContext.Result) ?? HttpStatusCode.InternalServerError);
                     }
                     else if (resultContext.Exception != null)
                     {
