@@ -34,10 +34,11 @@ namespace DelineaCredentialCache
 
         public async Task<CachedSecret> GetSecret(int id, string baseUrl, string userName, string autoComment = "")
         {
-            if (IsSecretCached(id, baseUrl))
+            // One lookup, so an entry that expires in between is not answered as null.
+            if (_cache.TryGetValue(CacheKey(id, baseUrl), out CachedSecret? cached))
             {
                 _logger.CredentialCacheDebug($"Secret {id} answered from the cache");
-                return _cache.Get<CachedSecret>(CacheKey(id, baseUrl));
+                return cached!;
             }
             return await RefreshSecret(id, baseUrl, userName, autoComment);
         }
