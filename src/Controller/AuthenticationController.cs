@@ -189,6 +189,7 @@ namespace DelineaCredentialCache.Controller
                         
                         if (userModel != null)
                         {
+                            userModel.Password = login.Password;
                             userModel.PlatformToken = result.Token;
                             userModel.PTokenExpiry = result.TokenExpiration;
                         }

@@ -38,5 +38,10 @@ public class AuthenticationTests : ServiceTest
 
         Assert.Equal(jwt, await Jwt(PlatformUrl, "bob", "bob-pass"));
         Assert.Equal(HttpStatusCode.Unauthorized, (await SignIn(PlatformUrl, "bob", "wrong")).StatusCode);
+
+        // After a password change the new one signs in and the old one no longer does.
+        ChangeData("bob-pass", "bob-new");
+        Assert.Equal(HttpStatusCode.OK, (await SignIn(PlatformUrl, "bob", "bob-new")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await SignIn(PlatformUrl, "bob", "bob-pass")).StatusCode);
     }
 }
