@@ -34,9 +34,15 @@ namespace DelineaCredentialCache
             } 
         }
 
+        private static readonly object _fileLock = new object();
+
         public static void Add(Log log)
         {
-            WriteToFile(log);
+            // Each entry rewrites the whole file, so concurrent requests take turns.
+            lock (_fileLock)
+            {
+                WriteToFile(log);
+            }
         }
 
         public static void WriteToFile(Log log)
