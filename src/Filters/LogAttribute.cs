@@ -39,7 +39,7 @@ namespace DelineaCredentialCache.Filters
 
                 if (response != null)
                 {
-                    log.ResponseStatus = (HttpStatusCode)(response.StatusCode ?? 500);
+                    log.ResponseStatus = (HttpStatusCode)(response.StatusCode ?? 200);
 
                      
                     if (log.ResponseStatus != HttpStatusCode.OK && log.ResponseStatus != HttpStatusCode.Created)
