@@ -79,7 +79,8 @@ namespace DelineaCredentialCache
             foreach (var networkInterface in interfaces)
             {
                 if (networkInterface.NetworkInterfaceType != NetworkInterfaceType.Loopback &&
-                   networkInterface.OperationalStatus == OperationalStatus.Up)
+                   networkInterface.OperationalStatus == OperationalStatus.Up &&
+                   networkInterface.GetPhysicalAddress().GetAddressBytes().Length > 0)
                 {
                     byte[] macAddress = networkInterface.GetPhysicalAddress().GetAddressBytes();
                     string formattedMac = string.Join(":", macAddress.Select(b => b.ToString("X2")));
