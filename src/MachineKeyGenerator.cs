@@ -79,10 +79,13 @@ namespace DelineaCredentialCache
             foreach (var networkInterface in interfaces)
             {
                 if (networkInterface.NetworkInterfaceType != NetworkInterfaceType.Loopback &&
-                   networkInterface.OperationalStatus == OperationalStatus.Up &&
-                   networkInterface.GetPhysicalAddress().GetAddressBytes().Length > 0)
+                   networkInterface.OperationalStatus == OperationalStatus.Up)
                 {
                     byte[] macAddress = networkInterface.GetPhysicalAddress().GetAddressBytes();
+                    if (macAddress.Length == 0)
+                    {
+                        continue; // a tunnel adapter has no physical address
+                    }
                     string formattedMac = string.Join(":", macAddress.Select(b => b.ToString("X2")));
                     return formattedMac;
                 }
