@@ -18,7 +18,7 @@ namespace DelineaCredentialCache
         /// <summary>
         /// Signed-in users as JSON UserModels, keyed "{BaseUrl or VaultURL}||{Username}".
         /// </summary>
-        public static ConcurrentDictionary<string, string> Cr = new();
+        public static ConcurrentDictionary<string, string> SignedInUsers = new();
 
         /// <summary>
         /// "{platform URL}||{Username}" -> the vault URL of a platform user.

@@ -3,7 +3,7 @@ using Newtonsoft.Json;
 namespace DelineaCredentialCache
 {
     /// <summary>
-    /// A signed-in user, kept as JSON in Program.Cr under "{BaseUrl or VaultURL}||{Username}".
+    /// A signed-in user, kept as JSON in Program.SignedInUsers under "{BaseUrl or VaultURL}||{Username}".
     /// </summary>
     public class UserModel
     {

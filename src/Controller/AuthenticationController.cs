@@ -130,14 +130,14 @@ namespace DelineaCredentialCache.Controller
                         userInfo.JwtToken = tokenHandler.WriteToken(token);
                         string entry = JsonConvert.SerializeObject(userInfo);
                         if (userInfo.IsPlatform) { 
-                            Program.Cr.AddOrUpdate(userInfo.VaultURL + "||" + userInfo.Username, entry, (k, e) =>
+                            Program.SignedInUsers.AddOrUpdate(userInfo.VaultURL + "||" + userInfo.Username, entry, (k, e) =>
                             {
                                 return entry;
                             });
                         }
                         else
                         {
-                            Program.Cr.AddOrUpdate(userInfo.BaseUrl + "||" + userInfo.Username, entry, (k, e) =>
+                            Program.SignedInUsers.AddOrUpdate(userInfo.BaseUrl + "||" + userInfo.Username, entry, (k, e) =>
                             {
                                 return entry;
                             });
@@ -212,7 +212,7 @@ namespace DelineaCredentialCache.Controller
                         }
 
                         string entry = JsonConvert.SerializeObject(userModel);
-                        Program.Cr.AddOrUpdate(result.VaultURL + "||" + userModel.Username, entry, (k, e) =>
+                        Program.SignedInUsers.AddOrUpdate(result.VaultURL + "||" + userModel.Username, entry, (k, e) =>
                         {
                             return entry;
                         });

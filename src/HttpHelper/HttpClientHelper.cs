@@ -70,7 +70,7 @@ namespace DelineaCredentialCache.HttpHelper
             {
                 baseUrl = vaultUrl;
             }
-            return Program.Cr.TryGetValue(baseUrl + "||" + userName, out string? entry) ? JsonConvert.DeserializeObject<UserModel>(entry) : null;
+            return Program.SignedInUsers.TryGetValue(baseUrl + "||" + userName, out string? entry) ? JsonConvert.DeserializeObject<UserModel>(entry) : null;
         }
 
         private async Task<HttpResponseMessage> GetWithUserToken(string path, string url, string username)

@@ -9,7 +9,7 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
-// Program's static members (IsLogEnabled, Cr, the JWT key, LogManager's folder) are shared by
+// Program's static members (IsLogEnabled, SignedInUsers, the JWT key, LogManager's folder) are shared by
 // every service a test starts.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
