@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Caching.Memory;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Bson;
-using Serilog;
 using System.Net;
 
 namespace DelineaCredentialCache
