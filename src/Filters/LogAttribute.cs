@@ -27,19 +27,19 @@ namespace DelineaCredentialCache.Filters
             var log = new Log();
 
             log.RequestURI = new Uri(context.HttpContext.Request.GetDisplayUrl());
-            log.Action = (string)actionDescriptor.RouteValues["action"];
-            log.DateTime = System.DateTime.Now;
+            log.Action = actionDescriptor.RouteValues["action"];
+            log.DateTime = DateTime.Now;
             log.Origin = Convert.ToString(context.HttpContext.Connection.RemoteIpAddress) + ":" + Convert.ToString(context.HttpContext.Connection.RemotePort);
 
             var resultContext = await next(); // We get the response from the next filter/controller.
 
             try
             {
-                dynamic response = resultContext.Result as Microsoft.AspNetCore.Mvc.ObjectResult;
+                var response = resultContext.Result as ObjectResult;
 
                 if (response != null)
                 {
-                    log.ResponseStatus = (HttpStatusCode)(response.StatusCode ?? 200);
+                    log.ResponseStatus = (HttpStatusCode)(response.StatusCode ?? (int)HttpStatusCode.OK);
 
                      
                     if (log.ResponseStatus != HttpStatusCode.OK && log.ResponseStatus != HttpStatusCode.Created)
@@ -52,7 +52,7 @@ namespace DelineaCredentialCache.Filters
                 {
                     // Try to reflectively get a property named "StatusCode"
                     PropertyInfo statusCodeProp = resultContext.Result?.GetType().GetProperty("StatusCode");
-                    int statusCode = 200; // default
+                    int statusCode = (int)HttpStatusCode.OK; // default
                     if (statusCodeProp != null && statusCodeProp.CanRead && statusCodeProp.PropertyType == typeof(int))
                     {
                         // Get the value from the result object instance
@@ -60,7 +60,7 @@ namespace DelineaCredentialCache.Filters
                     }
                     else if (resultContext.Exception != null)
                     {
-                        statusCode = 500;
+                        statusCode = (int)HttpStatusCode.InternalServerError;
                     }
 
                     log.ResponseStatus = (HttpStatusCode)statusCode;
