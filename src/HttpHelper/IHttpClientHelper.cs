@@ -6,7 +6,7 @@ namespace DelineaCredentialCache.HttpHelper
 {
 
     /// <summary>
-    /// Interface for GenericHttpClientHelper.
+    /// Interface for HttpClientHelper.
     /// </summary>
     public interface IHttpClientHelper
     {
